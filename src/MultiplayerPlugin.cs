@@ -340,10 +340,11 @@ namespace MonBazouMultiplayer
         private void Update()
         {
             // Every queued message is handled in the same frame, so a backlog never waits for
-            // later frames.
+            // later frames. Messages still queued after a disconnect are dropped, so no ghost
+            // comes back.
             while (messageQueue.TryDequeue(out string msg))
             {
-                HandleServerMessage(msg);
+                if (wsClient != null) HandleServerMessage(msg);
             }
 
             timer += Time.deltaTime;
