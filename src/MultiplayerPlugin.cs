@@ -127,6 +127,14 @@ namespace MonBazouMultiplayer
                 {
                     JoinRoom();
                 }
+
+                // Servers found on the LAN: a click puts the address into the IP field.
+                int y = 295;
+                foreach (var server in foundServers)
+                {
+                    if (GUI.Button(new Rect(20, y, 200, 20), $"{server.Value} ({server.Key})")) inputIP = server.Key;
+                    y += 25;
+                }
             }
             else
             {

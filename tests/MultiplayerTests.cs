@@ -173,4 +173,13 @@ public class MultiplayerTests : IDisposable
         Until(() => Menu(bruno).Contains("Label: Status: DESCONECTADO"));
         Join(code);
     }
+
+    [Fact]
+    public void FoundServerButtonFillsIpField()
+    {
+        Type(ana, IpField, "outro");
+        Until(() => Menu(ana).Contains("Button: Servidor Teste (127.0.0.1)"));
+        Click(ana, "Servidor Teste (127.0.0.1)");
+        Assert.Contains("TextField: 127.0.0.1", Menu(ana));
+    }
 }
