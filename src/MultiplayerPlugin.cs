@@ -37,6 +37,7 @@ namespace MonBazouMultiplayer
         private bool isHost = false;
         private string inputRoomCode = "";
         private bool isConnecting = false;
+        private volatile bool disconnectRequested = false;
         private UdpClient udpScanner;
         private ConcurrentDictionary<string, string> foundServers = new ConcurrentDictionary<string, string>();
 
@@ -185,9 +186,10 @@ namespace MonBazouMultiplayer
 
         private void Disconnect()
         {
-            // The flag is reset first so a failed or abandoned connect never leaves the menu
-            // stuck.
+            // The flags are reset first so a failed or abandoned connect never leaves the menu
+            // stuck, and a teardown already asked for is not run again.
             isConnecting = false;
+            disconnectRequested = false;
             try
             {
                 if (cts != null)
@@ -273,7 +275,7 @@ namespace MonBazouMultiplayer
                         isConnecting = false;
                         // A failed connect leaves no half-open socket and lets the buttons work
                         // again.
-                        Disconnect();
+                        disconnectRequested = true;
                     }
                 });
             }
@@ -326,7 +328,7 @@ namespace MonBazouMultiplayer
                             // CancellationToken.None is used so the reply is not cut short by cts.
                             await wsClient.CloseAsync(WebSocketCloseStatus.NormalClosure, "Closed by remote", CancellationToken.None).ConfigureAwait(false);
                             Logger.LogInfo("Conexão WebSocket fechada pelo servidor/WAF.");
-                            Disconnect();
+                            disconnectRequested = true;
                             return;
                         }
                         messageBuilder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
@@ -341,12 +343,16 @@ namespace MonBazouMultiplayer
             catch (Exception ex)
             {
                 Logger.LogInfo("Loop de recebimento encerrado/desconectado: " + ex.Message);
-                Disconnect();
+                disconnectRequested = true;
             }
         }
 
         private void Update()
         {
+            // The receive task only asks for the teardown: Disconnect destroys ghosts, which only
+            // the main thread may do.
+            if (disconnectRequested) Disconnect();
+
             // Every queued message is handled in the same frame, so a backlog never waits for
             // later frames. Messages still queued after a disconnect are dropped, so no ghost
             // comes back.
@@ -432,9 +438,10 @@ namespace MonBazouMultiplayer
 
         private void UpdateOtherPlayer(string id, Vector3 position)
         {
-            // A ghost is created on the first POS message from an unseen name. There is no
-            // separate join command for other players.
-            if (!otherPlayers.ContainsKey(id))
+            // A ghost is created on the first POS message from an unseen name, or again when the
+            // old one was destroyed elsewhere, such as on a scene change. There is no separate
+            // join command for other players.
+            if (!otherPlayers.ContainsKey(id) || otherPlayers[id] == null)
             {
                 // Create a blue colored primitive cube to represent other players
                 GameObject ghost = GameObject.CreatePrimitive(PrimitiveType.Cube);
@@ -442,7 +449,7 @@ namespace MonBazouMultiplayer
                 // Removing the collider stops ghosts from pushing or blocking the local player.
                 Destroy(ghost.GetComponent<Collider>()); // No physical collisions
                 ghost.GetComponent<Renderer>().material.color = Color.blue;
-                otherPlayers.Add(id, ghost);
+                otherPlayers[id] = ghost;
                 Logger.LogInfo($"Novo jogador conectado: {id}");
             }
 

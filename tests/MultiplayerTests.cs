@@ -4,6 +4,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.WebSockets;
 using System.Threading;
 using BepInEx;
 using UnityEngine;
@@ -71,8 +73,8 @@ public class MultiplayerTests : IDisposable
         }
     }
 
-    // Host and Join wait as a user would: the receive loop of a closed connection calls Disconnect
-    // once more as it ends, a moment after the socket closes.
+    // Host and Join wait as a user would: the receive loop of a closed connection asks for
+    // Disconnect once more as it ends, a moment after the socket closes.
     private static string Host()
     {
         Thread.Sleep(100);
@@ -132,6 +134,11 @@ public class MultiplayerTests : IDisposable
         Assert.Equal(2, ghosts.Length);
         Assert.All(ghosts, g => Assert.Null(g.GetComponent<Collider>()));
         Assert.All(ghosts, g => Assert.Equal(Color.blue, g.GetComponent<Renderer>().material.color));
+
+        // A ghost that the game destroys, as on a scene change, comes back with the next position.
+        UnityEngine.Object.Destroy(GameObject.Find("Ghost_Ana"));
+        player.transform.position = new Vector3(4, 5, 6);
+        Until(() => Ghost("Ana") == "(4.00, 5.00, 6.00)");
     }
 
     [Fact]
@@ -145,6 +152,23 @@ public class MultiplayerTests : IDisposable
         Assert.Null(Ghost("Ana"));
         Until(() => Ghost("Bruno") == null);
         Assert.Contains("Label: Status: CONECTADO", Menu(ana));
+    }
+
+    [Fact]
+    public async System.Threading.Tasks.Task ServerClosingTheConnectionClearsGhosts()
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add("http://127.0.0.1:5002/");
+        listener.Start();
+        Type(ana, IpField, "ws://127.0.0.1:5002/ws");
+        Click(ana, "CRIAR SALA (HOST)");
+        var socket = (await (await listener.GetContextAsync()).AcceptWebSocketAsync(null)).WebSocket;
+        await socket.SendAsync(System.Text.Encoding.UTF8.GetBytes("Bruno|POS|1,2,3"), WebSocketMessageType.Text, true, default);
+        Until(() => Ghost("Bruno") != null);
+
+        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", default);
+        Until(() => Ghost("Bruno") == null && Menu(ana).Contains("Label: Status: DESCONECTADO"));
+        listener.Close();
     }
 
     [Fact]

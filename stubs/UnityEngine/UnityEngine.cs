@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 
 namespace UnityEngine
 {
@@ -15,8 +16,10 @@ namespace UnityEngine
 
         public string name { get; set; }
 
+        // As in Unity, only the main thread, the one that runs the frames, may destroy objects.
         public static void Destroy(Object obj)
         {
+            if (Thread.CurrentThread != GameObject.mainThread) throw new InvalidOperationException("Destroy can only be called from the main thread");
             if (obj is GameObject go)
             {
                 lock (GameObject.scene) GameObject.scene.Remove(go);
@@ -52,6 +55,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> scene = new List<GameObject>();
         internal readonly List<Component> components = new List<Component>();
+        internal static Thread mainThread;
 
         public string tag { get; set; } = "Untagged";
         public Transform transform { get; }
@@ -101,6 +105,7 @@ namespace UnityEngine
         public void SendMessage(string methodName)
         {
             Component[] all;
+            mainThread = Thread.CurrentThread;
             lock (components) all = components.ToArray();
             foreach (var component in all.OfType<MonoBehaviour>()) Invoke(component, methodName);
         }
