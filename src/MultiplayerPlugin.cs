@@ -63,7 +63,7 @@ namespace MonBazouMultiplayer
                 // Binding UDP port 5001 fails if another process or game instance already holds
                 // it. In that case only LAN discovery is lost.
                 udpScanner = new UdpClient(5001);
-                udpScanner.BeginReceive(new AsyncCallback(OnUdpRead), null);
+                udpScanner.BeginReceive(OnUdpRead, null);
                 Logger.LogInfo("Scanner UDP iniciado na porta 5001");
             }
             catch (Exception ex)
@@ -90,7 +90,7 @@ namespace MonBazouMultiplayer
                 }
                 // Receiving is re-armed after each packet. An exception skips this line, and
                 // scanning then stops for the rest of the session.
-                udpScanner.BeginReceive(new AsyncCallback(OnUdpRead), null);
+                udpScanner.BeginReceive(OnUdpRead, null);
             }
             catch { }
         }
