@@ -453,12 +453,7 @@ namespace MonBazouMultiplayer
                 Logger.LogInfo($"Novo jogador conectado: {id}");
             }
 
-            // Unity's overloaded null check is also true for objects destroyed elsewhere, such as
-            // on a scene change, even though the dictionary entry still exists.
-            if (otherPlayers[id] != null)
-            {
-                otherPlayers[id].transform.position = position;
-            }
+            otherPlayers[id].transform.position = position;
         }
 
         private void SendPosition()
